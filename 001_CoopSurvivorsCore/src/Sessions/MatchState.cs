@@ -1,0 +1,10 @@
+namespace CoopSurvivors.Core.Sessions;
+
+/// <summary>
+/// A match either is still running or has ended in defeat.
+/// </summary>
+public enum MatchState
+{
+    Running,
+    Defeat
+}
