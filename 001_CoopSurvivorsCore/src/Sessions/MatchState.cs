@@ -5,6 +5,6 @@ namespace CoopSurvivors.Core.Sessions;
 /// </summary>
 public enum MatchState
 {
-    Running,
+    Playing,
     Defeat
 }

@@ -16,7 +16,7 @@ public sealed class PlayerSessionRegistry
             throw new InvalidOperationException($"Peer {peerId} already has an active session.");
         }
 
-        var session = new PlayerSession(peerId, System.Guid.NewGuid());
+        var session = new PlayerSession(peerId, System.Guid.NewGuid(), null);
         _sessions.Add(peerId, session);
         return session;
     }

@@ -1,7 +1,5 @@
 namespace CoopSurvivors.Core.Settings;
 
-using CoopSurvivors.Core.Art;
-
 public sealed record AppSettings(
     int MasterVolumePercent,
     int MusicVolumePercent,
@@ -35,5 +33,3 @@ public sealed record AppSettings(
 }
 
 public sealed record SettingsEntry(string Section, string Key, string Value);
-
-public readonly record struct EffectPresentationDecision(bool Visible, float Opacity, EffectQuality Quality);

@@ -2,17 +2,6 @@ namespace CoopSurvivors.Core.Shell;
 
 using System;
 
-/// <summary>
-/// Records which screen started a connection, so a failed connection can return the player to that
-/// screen.
-/// </summary>
-public enum ConnectionOrigin
-{
-    MainMenu,
-    Join,
-    Host,
-}
-
 /// <summary>Authoritative shell/session lifecycle for the native desktop client.</summary>
 public sealed class ShellStateMachine
 {
@@ -52,8 +41,8 @@ public sealed class ShellStateMachine
     {
         bool allowed = origin switch
         {
-            ConnectionOrigin.MainMenu => State == ShellState.MainMenu,
-            ConnectionOrigin.Join or ConnectionOrigin.Host => State == ShellState.MultiplayerMenu,
+            ConnectionOrigin.Solo => State == ShellState.MainMenu,
+            ConnectionOrigin.Online or ConnectionOrigin.Direct => State == ShellState.MultiplayerMenu,
             _ => false,
         };
         if (!allowed) throw InvalidTransition(nameof(BeginConnection));
@@ -74,9 +63,9 @@ public sealed class ShellStateMachine
     {
         RequireState(ShellState.Connecting);
         if (PendingConnectionOrigin is not { } origin) throw InvalidTransition(nameof(ConnectionFailed));
-        // Join and Host both began from the multiplayer menu, so only a main-menu origin returns
+        // Online and Direct both began from the multiplayer menu, so only a solo origin returns
         // to the main menu.
-        State = origin == ConnectionOrigin.MainMenu ? ShellState.MainMenu : ShellState.MultiplayerMenu;
+        State = origin == ConnectionOrigin.Solo ? ShellState.MainMenu : ShellState.MultiplayerMenu;
         PendingConnectionOrigin = null;
     }
 

@@ -196,7 +196,7 @@ public partial class ClientArenaView : Node2D
             velocity,
             radius,
             effect.Opacity,
-            effect.Quality == EffectQuality.Reduced);
+            effect.Quality == EffectQuality.Simplified);
         AddChild(projectile);
         _projectiles[projectileId] = projectile;
     }
@@ -239,7 +239,7 @@ public partial class ClientArenaView : Node2D
             reach,
             halfAngleRadians,
             effect.Opacity,
-            effect.Quality == EffectQuality.Reduced);
+            effect.Quality == EffectQuality.Simplified);
         AddChild(swing);
     }
 
@@ -260,7 +260,7 @@ public partial class ClientArenaView : Node2D
         chain.Configure(
             points,
             effect.Opacity,
-            effect.Quality == EffectQuality.Reduced);
+            effect.Quality == EffectQuality.Simplified);
         AddChild(chain);
     }
 
@@ -496,7 +496,7 @@ public partial class ClientArenaView : Node2D
         aura.Configure(
             state.Radius,
             effect.Opacity,
-            effect.Quality == EffectQuality.Reduced);
+            effect.Quality == EffectQuality.Simplified);
         // Positioning right away avoids a frame at the origin before _Process moves it.
         this.UpdatePersistentEffectPosition(ownerPeerId);
     }
@@ -536,7 +536,7 @@ public partial class ClientArenaView : Node2D
             state.AngularSpeedRadiansPerSecond,
             state.Phase,
             effect.Opacity,
-            effect.Quality == EffectQuality.Reduced);
+            effect.Quality == EffectQuality.Simplified);
         this.UpdatePersistentEffectPosition(ownerPeerId);
     }
 

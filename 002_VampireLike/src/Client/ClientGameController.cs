@@ -60,7 +60,7 @@ public partial class ClientGameController : Node
         _localPeerId = localPeerId;
         _inputSequence = 0;
         _predictionInitialized = false;
-        _localLifeState = PlayerLifeState.Active;
+        _localLifeState = PlayerLifeState.Alive;
         _matchState = MatchState.Playing;
         _serverWorldPaused = false;
         _menuInputSuppressed = false;
@@ -85,7 +85,7 @@ public partial class ClientGameController : Node
         // A peer id of 0 stands in for no local player until Begin sets a real one.
         _localPeerId = 0;
         _predictionInitialized = false;
-        _localLifeState = PlayerLifeState.Active;
+        _localLifeState = PlayerLifeState.Alive;
         _matchState = MatchState.Playing;
         _localBuild = new PlayerBuildSnapshot([], []);
         _view!.SetSimulationPaused(false);
@@ -104,7 +104,7 @@ public partial class ClientGameController : Node
         _menuFreezePresentation = open && freezePresentation;
         // The neutral input is only worth sending while the local player can move; otherwise no
         // input is being sent at all.
-        if (open && _active && _localLifeState == PlayerLifeState.Active)
+        if (open && _active && _localLifeState == PlayerLifeState.Alive)
         {
             // Re-assert neutral so the server is not left chasing the last held direction.
             _inputSequence++;
@@ -122,7 +122,7 @@ public partial class ClientGameController : Node
             || _menuInputSuppressed
             || _menuFreezePresentation
             || _matchState != MatchState.Playing
-            || _localLifeState != PlayerLifeState.Active)
+            || _localLifeState != PlayerLifeState.Alive)
         {
             return;
         }
@@ -192,7 +192,7 @@ public partial class ClientGameController : Node
             return;
         }
 
-        if (_localLifeState != PlayerLifeState.Active || _matchState != MatchState.Playing)
+        if (_localLifeState != PlayerLifeState.Alive || _matchState != MatchState.Playing)
         {
             // Local player is not controllable: discard predicted travel and snap back onto
             // the authoritative position at once.

@@ -6,7 +6,7 @@ namespace VampireLike.Client;
 
 public partial class ProjectileVisual : Node2D
 {
-    private ItemId _weaponId = ItemId.Arcane;
+    private ItemId _weaponId = ItemId.Fireball;
     private Vector2 _velocity;
     private float _radius = 8f;
     private float _opacity = 1f;

@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using CoopSurvivors.Core.Combat;
 using CoopSurvivors.Core.Combat.Weapons;
-using CoopSurvivors.Core.Crafting;
 using CoopSurvivors.Core.Enemies;
 using CoopSurvivors.Core.Items;
 using CoopSurvivors.Core.Movement;
@@ -12,7 +11,6 @@ using CoopSurvivors.Core.Progression;
 using CoopSurvivors.Core.Players;
 using CoopSurvivors.Core.Runtime;
 using CoopSurvivors.Core.Sessions;
-using CoopSurvivors.Core.Themes;
 using VampireLike.Networking.Weapons;
 using NumericsVector2 = System.Numerics.Vector2;
 
@@ -1736,13 +1734,13 @@ public partial class GameNetworkBridge : Node
                 ? new PlayerBuild(ItemCatalog.All, new[]
                 {
                     new BuildItemState(ItemId.Fireball, 1),
-                    new BuildItemState(ItemId.WoodenArmor, 1),
+                    new BuildItemState(ItemId.MaxHp, 1),
                     new BuildItemState(ItemId.HolyAura, 1),
                     new BuildItemState(ItemId.OrbitingBlades, 1),
-                    new BuildItemState(ItemId.IronGreaves, 1),
-                    new BuildItemState(ItemId.MasterCodex, 1),
-                    new BuildItemState(ItemId.Bandolier, 1),
-                    new BuildItemState(ItemId.VampireBead, 1)
+                    new BuildItemState(ItemId.MoveSpeed, 1),
+                    new BuildItemState(ItemId.Cooldown, 1),
+                    new BuildItemState(ItemId.ProjectileSpeed, 1),
+                    new BuildItemState(ItemId.Might, 1)
                 })
                 : PlayerBuild.CreateStarter();
             // A new player starts at full HP for their build.

@@ -71,11 +71,11 @@ public static class WeaponStatsCalculator
             damage,
             interval,
             speed,
-            Range: 900f,
-            Lifetime: 2f,
-            HitRadius: radius,
-            Pierce: 1,
-            MaxTravelDistance: speed * 2f);
+            TargetRange: 900f,
+            LifetimeSeconds: 2f,
+            ProjectileRadius: radius,
+            PierceCount: 1,
+            TravelRange: speed * 2f);
     }
 
     public static WhipWeaponStats CalculateWhip(PlayerBuild build)
@@ -83,17 +83,17 @@ public static class WeaponStatsCalculator
         var level = GetWeaponLevel(build, ItemId.Whip);
         var index = level - 1;
         var modifiers = GetModifiers(build);
-        // From level 3 the whip also strikes backward and stuns for 0.12 s.
+        // From level 3 the whip also strikes backward, 0.12 s after the main swing.
         var hasBack = level >= 3;
         var reach = WhipReach[index] * modifiers.AreaMultiplier;
         var halfAngle = DegreesToRadians(WhipHalfAngleDegrees[index] * modifiers.AreaMultiplier);
         return new WhipWeaponStats(
             Damage: ScaleDamage(WhipDamage[index], modifiers.DamageMultiplier),
-            IntervalSeconds: ScaleInterval(1f, modifiers.CooldownMultiplier),
+            CooldownSeconds: ScaleInterval(1f, modifiers.CooldownMultiplier),
             Reach: reach,
             HalfAngleRadians: halfAngle,
-            StunSeconds: hasBack ? 0.12f : 0f,
-            HasBack: hasBack);
+            FollowUpDelaySeconds: hasBack ? 0.12f : 0f,
+            HasOppositeFollowUp: hasBack);
     }
 
     public static HolyAuraWeaponStats CalculateHolyAura(PlayerBuild build)
@@ -118,8 +118,8 @@ public static class WeaponStatsCalculator
             BladeCount: BladesCount[index],
             OrbitRadius: BladesOrbitRadius[index] * modifiers.AreaMultiplier,
             BladeRadius: BladesRadius[index] * modifiers.AreaMultiplier,
-            AngularSpeedRadians: BladesAngularSpeed[index] * modifiers.ProjectileSpeedMultiplier,
-            RetriggerSeconds: ScaleInterval(0.55f, modifiers.CooldownMultiplier));
+            AngularSpeedRadiansPerSecond: BladesAngularSpeed[index] * modifiers.ProjectileSpeedMultiplier,
+            RehitIntervalSeconds: ScaleInterval(0.55f, modifiers.CooldownMultiplier));
     }
 
     public static LightningWeaponStats CalculateLightning(PlayerBuild build)
@@ -129,10 +129,10 @@ public static class WeaponStatsCalculator
         var modifiers = GetModifiers(build);
         return new LightningWeaponStats(
             Damage: ScaleDamage(LightningDamage[index], modifiers.DamageMultiplier),
-            IntervalSeconds: ScaleInterval(1.4f, modifiers.CooldownMultiplier),
+            CooldownSeconds: ScaleInterval(1.4f, modifiers.CooldownMultiplier),
             FirstTargetRange: 800f,
             ChainRange: LightningChainRange[index] * modifiers.AreaMultiplier,
-            MaximumTargets: LightningTargets[index]);
+            MaxTargets: LightningTargets[index]);
     }
 
     public static ProjectileWeaponStats CalculatePiercingShot(PlayerBuild build)
@@ -146,13 +146,13 @@ public static class WeaponStatsCalculator
         var travel = PiercingTravelRange[index];
         return new ProjectileWeaponStats(
             Damage: ScaleDamage(PiercingDamage[index], modifiers.DamageMultiplier),
-            IntervalSeconds: ScaleInterval(0.95f, modifiers.CooldownMultiplier),
-            Speed: speed,
-            Range: travel,
-            Lifetime: travel / speed,
-            HitRadius: PiercingRadius[index] * modifiers.AreaMultiplier,
-            Pierce: PiercingCount[index],
-            MaxTravelDistance: travel);
+            CooldownSeconds: ScaleInterval(0.95f, modifiers.CooldownMultiplier),
+            ProjectileSpeed: speed,
+            TargetRange: travel,
+            LifetimeSeconds: travel / speed,
+            ProjectileRadius: PiercingRadius[index] * modifiers.AreaMultiplier,
+            PierceCount: PiercingCount[index],
+            TravelRange: travel);
     }
 
     /// <summary>

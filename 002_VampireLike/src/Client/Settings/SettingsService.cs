@@ -20,7 +20,7 @@ public sealed partial class SettingsService : Node
     {
         var entries = new List<SettingsEntry>();
         var config = new ConfigFile();
-        if (FileAccess.FileExists(SettingsPath))
+        if (Godot.FileAccess.FileExists(SettingsPath))
         {
             var error = config.Load(SettingsPath);
             if (error == Error.Ok)

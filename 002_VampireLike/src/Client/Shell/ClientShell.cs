@@ -93,8 +93,8 @@ public partial class ClientShell : Node
         var handled = true;
         switch (_state.State)
         {
-            case ShellState.InSession: OpenPauseMenu(); break;
-            case ShellState.Pause: ResumeFromPause(); break;
+            case ShellState.InGame: OpenPauseMenu(); break;
+            case ShellState.PauseMenu: ResumeFromPause(); break;
             case ShellState.Settings: _state.CloseSettings(); RefreshScreenVisibility(); break;
             case ShellState.MultiplayerMenu: OnMultiplayerBackRequested(); break;
             default: handled = false; break;
@@ -165,14 +165,14 @@ public partial class ClientShell : Node
     private void OnAuthenticationSucceeded(GameSessionRecord _)
     {
         // Ignores late or repeated success once the shell has left the account screen.
-        if (_state.State != ShellState.Account) return;
+        if (_state.State != ShellState.AuthGate) return;
         _state.AuthenticationSucceeded();
         RefreshScreenVisibility();
     }
 
     private void OnSinglePlayerRequested()
     {
-        BeginConnection(ConnectionOrigin.LocalSolo);
+        BeginConnection(ConnectionOrigin.Solo);
         _session!.StartLocalSolo(_localServer!);
     }
 
@@ -204,8 +204,8 @@ public partial class ClientShell : Node
     private void OnOnlineRequested()
     {
         _multiplayerMenu!.ClearError();
-        BeginConnection(ConnectionOrigin.OnlineRemote);
-        _session!.StartRemote(ConnectionOrigin.OnlineRemote, OnlineEndpointConfig.GetEndpoint());
+        BeginConnection(ConnectionOrigin.Online);
+        _session!.StartRemote(ConnectionOrigin.Online, OnlineEndpointConfig.GetEndpoint());
     }
 
     private void OnDirectConnectRequested(string host)
@@ -218,8 +218,8 @@ public partial class ClientShell : Node
             _multiplayerMenu.ShowError("ERROR_INVALID_ADDRESS");
             return;
         }
-        BeginConnection(ConnectionOrigin.DirectRemote);
-        _session!.StartRemote(ConnectionOrigin.DirectRemote, endpoint);
+        BeginConnection(ConnectionOrigin.Direct);
+        _session!.StartRemote(ConnectionOrigin.Direct, endpoint);
     }
 
     private void OnMultiplayerBackRequested()
@@ -248,7 +248,7 @@ public partial class ClientShell : Node
     {
         // Lift the authoritative solo pause before leaving, so the session is not torn down while
         // paused.
-        if (_session!.CurrentOrigin is ConnectionOrigin.LocalSolo) _session.SetAuthoritativeSoloPause(false);
+        if (_session!.CurrentOrigin is ConnectionOrigin.Solo) _session.SetAuthoritativeSoloPause(false);
         _session.LeaveSession(_localServer!);
         _activeOrigin = null;
         _state.ReturnToMainMenuFromSession();
@@ -260,7 +260,7 @@ public partial class ClientShell : Node
         _state.OpenPause();
         // Only local solo can pause the simulation itself. Remote sessions just mark the menu as
         // open.
-        var authoritative = _session!.CurrentOrigin is ConnectionOrigin.LocalSolo;
+        var authoritative = _session!.CurrentOrigin is ConnectionOrigin.Solo;
         _session.SetPauseMenuOpen(true, authoritative);
         if (authoritative) _session.SetAuthoritativeSoloPause(true);
         RefreshScreenVisibility();
@@ -269,7 +269,7 @@ public partial class ClientShell : Node
     private void ResumeFromPause()
     {
         // Mirrors OpenPauseMenu: only local solo holds an authoritative pause to release.
-        if (_session!.CurrentOrigin is ConnectionOrigin.LocalSolo) _session.SetAuthoritativeSoloPause(false);
+        if (_session!.CurrentOrigin is ConnectionOrigin.Solo) _session.SetAuthoritativeSoloPause(false);
         _session.SetPauseMenuOpen(false, false);
         _state.Resume();
         RefreshScreenVisibility();
@@ -315,13 +315,13 @@ public partial class ClientShell : Node
         _activeOrigin = null;
         // Settings opened from the pause menu still belongs to a live session, so a disconnect
         // there also leaves to the menus. Settings opened from the main menu is left alone.
-        if (_state.State is ShellState.InSession or ShellState.Pause ||
-            (_state.State == ShellState.Settings && _state.SettingsReturnState == ShellState.Pause))
+        if (_state.State is ShellState.InGame or ShellState.PauseMenu ||
+            (_state.State == ShellState.Settings && _state.SettingsReturnState == ShellState.PauseMenu))
         {
             _state.ReturnToMainMenuFromSession();
             // Remote sessions return to the multiplayer menu so the player can reconnect. Local
             // solo stops at the main menu.
-            if (wasRemote is ConnectionOrigin.OnlineRemote or ConnectionOrigin.DirectRemote) _state.OpenMultiplayer();
+            if (wasRemote is ConnectionOrigin.Online or ConnectionOrigin.Direct) _state.OpenMultiplayer();
         }
         RefreshScreenVisibility();
         ShowTransientOverlayError(translationKey);
@@ -344,11 +344,11 @@ public partial class ClientShell : Node
 
     private void RefreshScreenVisibility()
     {
-        _accountLogin!.Visible = _state.State == ShellState.Account;
+        _accountLogin!.Visible = _state.State == ShellState.AuthGate;
         _mainMenu!.Visible = _state.State == ShellState.MainMenu;
         _multiplayerMenu!.Visible = _state.State == ShellState.MultiplayerMenu;
         _settingsScreen!.Visible = _state.State == ShellState.Settings;
-        _pauseMenu!.Visible = _state.State == ShellState.Pause;
+        _pauseMenu!.Visible = _state.State == ShellState.PauseMenu;
         // Outside the Connecting state this hides the overlay, including any error currently
         // shown. Callers that want an error visible must show it afterwards.
         if (_state.State == ShellState.Connecting) _connectionOverlay!.ShowConnecting();

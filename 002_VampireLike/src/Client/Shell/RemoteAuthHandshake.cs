@@ -83,3 +83,15 @@ public sealed class RemoteAuthHandshake
             $"Invalid remote authentication transition while in {Phase}; expected {required}.");
     }
 }
+
+/// <summary>
+/// Steps of the remote handshake: the ticket waits for the transport, then for the server's answer.
+/// </summary>
+public enum RemoteAuthHandshakePhase
+{
+    Idle,
+    AwaitingTransport,
+    AwaitingServerAuthentication,
+    Authenticated,
+    Failed
+}
