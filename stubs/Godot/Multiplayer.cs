@@ -146,6 +146,7 @@ public sealed class ENetMultiplayerPeer : MultiplayerPeer
 
     private readonly ConcurrentQueue<PeerEvent> _events = new();
     private readonly ConcurrentDictionary<long, Connection> _clients = new();
+    private readonly object _stateLock = new();
     private TcpListener? _listener;
     private Connection? _server;
     private volatile int _uniqueId;
@@ -199,11 +200,15 @@ public sealed class ENetMultiplayerPeer : MultiplayerPeer
 
     public override void Close()
     {
-        _status = ConnectionStatus.Disconnected;
+        lock (_stateLock)
+        {
+            _status = ConnectionStatus.Disconnected;
+            _server?.Dispose();
+            _server = null;
+        }
+
         _listener?.Stop();
         _listener = null;
-        _server?.Dispose();
-        _server = null;
         foreach (var client in _clients.Values)
         {
             client.Dispose();
@@ -271,9 +276,10 @@ public sealed class ENetMultiplayerPeer : MultiplayerPeer
             }
             while (_clients.ContainsKey(peerId));
 
+            // The welcome goes out before the client joins the broadcasts, so it is the first frame.
             var connection = new Connection(socket);
-            _clients[peerId] = connection;
             connection.Send(WelcomeFrame, BitConverter.GetBytes(peerId));
+            _clients[peerId] = connection;
             _events.Enqueue(new PeerEvent(PeerEventKind.PeerConnected, peerId));
             StartThread(() =>
             {
@@ -313,17 +319,20 @@ public sealed class ENetMultiplayerPeer : MultiplayerPeer
             return;
         }
 
-        // Closed while connecting: the late connection is dropped, not adopted.
-        if (_status != ConnectionStatus.Connecting)
+        lock (_stateLock)
         {
-            connection.Dispose();
-            return;
-        }
+            // Closed while connecting: the late connection is dropped, not adopted.
+            if (_status != ConnectionStatus.Connecting)
+            {
+                connection.Dispose();
+                return;
+            }
 
-        _server = connection;
-        _uniqueId = (int)BitConverter.ToInt64(welcome);
-        _status = ConnectionStatus.Connected;
-        _events.Enqueue(new PeerEvent(PeerEventKind.ConnectedToServer, 1));
+            _server = connection;
+            _uniqueId = (int)BitConverter.ToInt64(welcome);
+            _status = ConnectionStatus.Connected;
+            _events.Enqueue(new PeerEvent(PeerEventKind.ConnectedToServer, 1));
+        }
         while (connection.TryReceive(out _, out var payload))
         {
             _events.Enqueue(new PeerEvent(PeerEventKind.Packet, 1, payload));
