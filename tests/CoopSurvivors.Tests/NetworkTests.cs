@@ -40,6 +40,16 @@ public class NetworkTests
         bridge.SendInput(new Vector2(1, 0), 1);
         GameTestSupport.RunUntil(() => position!.Value.X > -60, Timeout, server, client);
 
+        // The solo player's pause stops the server's simulation, though the input still holds.
+        bridge.SendLocalSoloPause(true);
+        GameTestSupport.RunUntil(() => server.Root.GetNode<GameNetworkBridge>("Main/GameNetworkBridge").IsPhysicsProcessing() == false, Timeout, server, client);
+        var settled = DateTime.UtcNow.AddSeconds(0.2);
+        GameTestSupport.RunUntil(() => DateTime.UtcNow > settled, Timeout, server, client);
+        var pausedAt = position;
+        var until = DateTime.UtcNow.AddSeconds(0.5);
+        GameTestSupport.RunUntil(() => DateTime.UtcNow > until, Timeout, server, client);
+        Assert.Equal(pausedAt, position);
+
         // Local solo admits one player: a second client is refused.
         var (second, _, secondNetwork) = GameTestSupport.StartClient();
         var refused = false;
