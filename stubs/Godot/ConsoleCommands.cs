@@ -22,10 +22,8 @@ public static class ConsoleCommands
             case "tree":
                 Console.Write(Describe(tree));
                 break;
-            case "press" when parts.Length == 2:
-                WithVisible<BaseButton>(tree, parts[1], button => button.Click());
-                break;
-            case "toggle" when parts.Length == 2:
+            case "press" or "toggle" when parts.Length == 2:
+                // A toggle button's click flips it, so toggling is pressing.
                 WithVisible<BaseButton>(tree, parts[1], button => button.Click());
                 break;
             case "type" when parts.Length >= 2:

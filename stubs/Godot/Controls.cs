@@ -15,14 +15,6 @@ public class CanvasItem : Node
 
     public void QueueRedraw() => _redrawQueued = true;
 
-    public bool IsVisibleInTree() =>
-        Visible && (GetParent() switch
-        {
-            CanvasItem item => item.IsVisibleInTree(),
-            CanvasLayer layer => layer.Visible,
-            _ => true
-        });
-
     public void DrawCircle(Vector2 position, float radius, Color color)
     {
     }
@@ -93,10 +85,6 @@ public class BoxContainer : Container
 }
 
 public class VBoxContainer : BoxContainer
-{
-}
-
-public class HBoxContainer : BoxContainer
 {
 }
 

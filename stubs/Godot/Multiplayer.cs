@@ -71,14 +71,15 @@ public class MultiplayerApi : RefCounted
     {
         var (path, methodName, args) = RpcMessage.Decode(payload);
         var node = _tree.Root.GetNodeOrNull(path);
-        var method = node?.FindRpcMethod(methodName, out var attribute) is { } found && attribute is not null ? found : null;
-        if (node is null || method is null)
+        RpcAttribute? attribute = null;
+        var method = node?.FindRpcMethod(methodName, out attribute);
+        if (node is null || method is null || attribute is null)
         {
             GD.PushError($"RPC {methodName} on {path}: no node or no [Rpc] method there.");
             return;
         }
 
-        var mode = method.GetCustomAttributes(typeof(RpcAttribute), false).Cast<RpcAttribute>().First().Mode;
+        var mode = attribute.Mode;
         // Authority methods are only accepted from the server, the default authority.
         if (mode == RpcMode.Disabled || (mode == RpcMode.Authority && senderId != 1))
         {
