@@ -14,7 +14,7 @@ public class ClientStartTests
     public void Client_opens_on_the_account_screen_signs_in_and_refuses_a_blank_direct_address()
     {
         UseFreshUserFolder();
-        var client = StartClient();
+        var client = GameTestSupport.StartProgram();
         GameTestSupport.RunUntil(() => Screen(client).Contains("CodeLabel (Label) \"") && !Screen(client).Contains("CodeLabel (Label) \"\""), Timeout, client);
         var userCode = Screen(client).Split("CodeLabel (Label) \"")[1].Split('"')[0];
 
@@ -33,7 +33,7 @@ public class ClientStartTests
         UseFreshUserFolder();
         var account = GameTestSupport.SignIn(GameTestSupport.AuthService);
         new VampireLike.Client.Auth.GameSessionStore(ProjectSettings.GlobalizePath("user://game-session.json")).Save(account);
-        var client = StartClient();
+        var client = GameTestSupport.StartProgram();
         GameTestSupport.RunUntil(() => Screen(client).Contains("SinglePlayerButton"), Timeout, client);
 
         Press(client, "press SettingsButton", "value MasterSlider 50", "toggle FullscreenToggle", "select AllyQualityOption 2", "tap Escape");
@@ -43,7 +43,7 @@ public class ClientStartTests
         client.Finish();
 
         DisplayServer.WindowSetMode(DisplayServer.WindowMode.Windowed);
-        var restarted = StartClient();
+        var restarted = GameTestSupport.StartProgram();
         GameTestSupport.RunUntil(() => Screen(restarted).Contains("SinglePlayerButton"), Timeout, restarted);
         Press(restarted, "press SettingsButton");
         Assert.StartsWith("window Fullscreen", Screen(restarted));
@@ -56,14 +56,6 @@ public class ClientStartTests
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), $"user-{Guid.NewGuid():N}"));
         Environment.SetEnvironmentVariable("VAMPIRELIKE_AUTH_URL", GameTestSupport.AuthService.ToString());
-    }
-
-    private static SceneTree StartClient()
-    {
-        OS.SetCmdline([]);
-        var tree = new SceneTree();
-        tree.Root.AddChild(new VampireLike.Main { Name = "Main" });
-        return tree;
     }
 
     private static void Press(SceneTree tree, params string[] commands)

@@ -91,8 +91,8 @@ internal static class GameTestSupport
         }
     }
 
-    /// <summary>The program's start in server mode, in a tree of its own.</summary>
-    public static SceneTree StartServer(params string[] userArgs)
+    /// <summary>The program's start with these game arguments, headless, in a tree of its own.</summary>
+    public static SceneTree StartProgram(params string[] userArgs)
     {
         OS.SetCmdline(["--headless", "--", .. userArgs]);
         var tree = new SceneTree();

@@ -11,7 +11,7 @@ public class GameplayHudTests
     public void Level_up_choice_picked_on_the_hud_changes_the_build_on_the_server()
     {
         var port = GameTestSupport.FreePort();
-        var server = GameTestSupport.StartServer("--server", "--local-solo", "--port", port.ToString());
+        var server = GameTestSupport.StartProgram("--server", "--local-solo", "--port", port.ToString());
         var (client, bridge, network) = GameTestSupport.StartClient();
         var hud = new GameplayHud { Name = nameof(GameplayHud), Visible = false };
         hud.Configure(bridge);

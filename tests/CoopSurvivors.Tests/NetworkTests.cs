@@ -14,7 +14,7 @@ public class NetworkTests
     [Fact]
     public void Server_start_with_a_bad_port_quits_with_an_error_code()
     {
-        var server = GameTestSupport.StartServer("--server", "--port", "not-a-port");
+        var server = GameTestSupport.StartProgram("--server", "--port", "not-a-port");
 
         Assert.True(server.QuitRequested);
         Assert.Equal(1, server.ExitCode);
@@ -24,7 +24,7 @@ public class NetworkTests
     public void Solo_server_and_client_meet_over_loopback_and_the_server_moves_the_player()
     {
         var port = GameTestSupport.FreePort();
-        var server = GameTestSupport.StartServer("--server", "--local-solo", "--port", port.ToString());
+        var server = GameTestSupport.StartProgram("--server", "--local-solo", "--port", port.ToString());
         var (client, bridge, network) = GameTestSupport.StartClient();
         long localPeer = 0;
         Vector2? position = null;
@@ -139,7 +139,7 @@ public class NetworkTests
         Environment.SetEnvironmentVariable("VAMPIRELIKE_AUTH_URL", GameTestSupport.AuthService.ToString());
         var port = GameTestSupport.FreePort();
         endpoint = new ConnectionEndpoint("127.0.0.1", port);
-        return GameTestSupport.StartServer("--server", "--port", port.ToString());
+        return GameTestSupport.StartProgram("--server", "--port", port.ToString());
     }
 
     /// <summary>A client joined as ClientShell joins it: the bridge, the saved account, the session controller.</summary>

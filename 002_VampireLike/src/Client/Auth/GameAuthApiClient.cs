@@ -66,8 +66,7 @@ public sealed class GameAuthApiClient
     /// </summary>
     public async Task<bool> CheckSessionAsync(string sessionToken, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, Address("session"));
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
+        using var request = WithSession(HttpMethod.Get, "session", sessionToken);
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
@@ -80,8 +79,7 @@ public sealed class GameAuthApiClient
 
     public async Task<MultiplayerTicketResponse> CreateMultiplayerTicketAsync(string sessionToken, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, Address("tickets"));
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
+        using var request = WithSession(HttpMethod.Post, "tickets", sessionToken);
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<MultiplayerTicketResponse>(cancellationToken)
@@ -106,6 +104,13 @@ public sealed class GameAuthApiClient
     }
 
     private Uri Address(string relative) => new(_apiBaseAddress, relative);
+
+    private HttpRequestMessage WithSession(HttpMethod method, string relative, string sessionToken)
+    {
+        var request = new HttpRequestMessage(method, Address(relative));
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
+        return request;
+    }
 
     private sealed record TicketVerification(Guid GameProfileId);
 }
