@@ -50,7 +50,15 @@ public static class EnemyMovementRules
         var direction = Vector2.Normalize(delta);
         // The multiplier can only slow enemies, never speed them past WalkerSpeed.
         var multiplier = Math.Clamp(speedMultiplier, 0f, 1f);
-        return ClampToArena(position + direction * WalkerSpeed * multiplier * deltaSeconds);
+        var step = WalkerSpeed * multiplier * deltaSeconds;
+        // A target within one step is already reached: a full step would pass it and the enemy
+        // would jitter around it, so the enemy stays put.
+        if (delta.LengthSquared() <= step * step)
+        {
+            return ClampToArena(position);
+        }
+
+        return ClampToArena(position + direction * step);
     }
 
     /// <summary>
