@@ -64,18 +64,18 @@ public static class WeaponStatsCalculator
         // Fireball damage rounds half away from zero. For example, base 3 with Might 5 gives 3 *
         // 1.5 = 4.5, which becomes 5.
         var damage = ScaleDamage(FireballDamage[level - 1], modifiers.DamageMultiplier);
-        var interval = ScaleInterval(0.75f, modifiers.CooldownMultiplier);
-        var speed = 720f * modifiers.ProjectileSpeedMultiplier;
-        var radius = 8f * modifiers.AreaMultiplier;
+        var interval = ScaleInterval(CombatRules.FireballCooldownSeconds, modifiers.CooldownMultiplier);
+        var speed = CombatRules.FireballSpeed * modifiers.ProjectileSpeedMultiplier;
+        var radius = CombatRules.FireballRadius * modifiers.AreaMultiplier;
         return new ProjectileWeaponStats(
             damage,
             interval,
             speed,
-            TargetRange: 900f,
-            LifetimeSeconds: 2f,
+            TargetRange: CombatRules.FireballRange,
+            LifetimeSeconds: CombatRules.FireballLifetimeSeconds,
             ProjectileRadius: radius,
             PierceCount: 1,
-            TravelRange: speed * 2f);
+            TravelRange: speed * CombatRules.FireballLifetimeSeconds);
     }
 
     public static WhipWeaponStats CalculateWhip(PlayerBuild build)
