@@ -16,14 +16,14 @@ public sealed class PlayerSessionRegistry
             throw new InvalidOperationException($"Peer {peerId} already has an active session.");
         }
 
-        var session = new PlayerSession(peerId, System.Guid.NewGuid(), null);
+        var session = new PlayerSession(peerId, Guid.NewGuid(), null);
         _sessions.Add(peerId, session);
         return session;
     }
 
     public bool TryAuthenticate(
         long peerId,
-        System.Guid gameProfileId,
+        Guid gameProfileId,
         out PlayerSession? session)
     {
         session = null;

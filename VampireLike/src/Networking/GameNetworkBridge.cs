@@ -11,6 +11,7 @@ using CoopSurvivors.Core.Progression;
 using CoopSurvivors.Core.Players;
 using CoopSurvivors.Core.Runtime;
 using CoopSurvivors.Core.Sessions;
+using VampireLike.Client.Shell;
 using VampireLike.Networking.Weapons;
 using NumericsVector2 = System.Numerics.Vector2;
 
@@ -32,7 +33,7 @@ public partial class GameNetworkBridge : Node
 
         // The 256-character limit matches the server check, so a ticket refused here would also be
         // refused there.
-        if (string.IsNullOrWhiteSpace(ticket) || ticket.Length > 256)
+        if (string.IsNullOrWhiteSpace(ticket) || ticket.Length > RemoteAuthHandshake.MaxTicketLength)
         {
             throw new ArgumentException("Remote authentication ticket is invalid.", nameof(ticket));
         }
@@ -77,7 +78,7 @@ public partial class GameNetworkBridge : Node
 
         // An empty or over-long ticket is refused here with a generic key and is never passed to
         // listeners.
-        if (string.IsNullOrWhiteSpace(ticket) || ticket.Length > 256)
+        if (string.IsNullOrWhiteSpace(ticket) || ticket.Length > RemoteAuthHandshake.MaxTicketLength)
         {
             SendRemoteAuthenticationResult(
                 peerId,
@@ -138,7 +139,7 @@ public partial class GameNetworkBridge : Node
     private readonly Dictionary<int, ServerProjectileState> _serverProjectiles = new();
     private readonly Dictionary<int, ServerXpOrbState> _serverXpOrbs = new();
     private readonly Dictionary<int, NumericsVector2> _pendingEnemyDeaths = new();
-    private readonly Dictionary<ItemId, VampireLike.Networking.Weapons.IServerWeaponHandler> _weaponHandlers = new();
+    private readonly Dictionary<ItemId, IServerWeaponHandler> _weaponHandlers = new();
     private readonly SystemRandomSource _runRandom = new();
     private readonly LevelUpSelectionState _levelUpSelections = new();
     private int _nextProjectileId = 1;
@@ -153,12 +154,12 @@ public partial class GameNetworkBridge : Node
 
     public GameNetworkBridge()
     {
-        RegisterWeaponHandler(new VampireLike.Networking.Weapons.FireballWeaponHandler());
-        RegisterWeaponHandler(new VampireLike.Networking.Weapons.PiercingShotWeaponHandler());
-        RegisterWeaponHandler(new VampireLike.Networking.Weapons.WhipWeaponHandler());
-        RegisterWeaponHandler(new VampireLike.Networking.Weapons.LightningWeaponHandler());
-        RegisterWeaponHandler(new VampireLike.Networking.Weapons.HolyAuraWeaponHandler());
-        RegisterWeaponHandler(new VampireLike.Networking.Weapons.OrbitingBladesWeaponHandler());
+        RegisterWeaponHandler(new FireballWeaponHandler());
+        RegisterWeaponHandler(new PiercingShotWeaponHandler());
+        RegisterWeaponHandler(new WhipWeaponHandler());
+        RegisterWeaponHandler(new LightningWeaponHandler());
+        RegisterWeaponHandler(new HolyAuraWeaponHandler());
+        RegisterWeaponHandler(new OrbitingBladesWeaponHandler());
     }
 
     public void ConfigureServer(bool devFullBuild = false)
@@ -347,7 +348,7 @@ public partial class GameNetworkBridge : Node
         return result;
     }
 
-    private void RegisterWeaponHandler(VampireLike.Networking.Weapons.IServerWeaponHandler handler)
+    private void RegisterWeaponHandler(IServerWeaponHandler handler)
     {
         _weaponHandlers[handler.WeaponId] = handler;
     }
@@ -605,7 +606,7 @@ public partial class GameNetworkBridge : Node
             if (_serverEnemies.Remove(enemyId))
             {
                 Rpc(MethodName.RemoveEnemy, enemyId);
-                SpawnXpOrb(position, 1);
+                SpawnXpOrb(position, ProgressionRules.XpPerWalker);
                 GD.Print($"Enemy {enemyId} defeated and dropped XP.");
             }
         }
@@ -632,7 +633,7 @@ public partial class GameNetworkBridge : Node
             return;
         }
 
-        const float pickupRadiusSquared = 52f * 52f;
+        const float pickupRadiusSquared = ProgressionRules.XpPickupRadius * ProgressionRules.XpPickupRadius;
         int? selectedOrbId = null;
         ServerXpOrbState selectedOrb = null;
 
@@ -1222,7 +1223,7 @@ public partial class GameNetworkBridge : Node
             _serverEnemies[index + 1] = new ServerEnemyState
             {
                 Position = spawnPositions[index],
-                Health = 3
+                Health = CombatRules.WalkerMaxHealth
             };
         }
 
@@ -1276,11 +1277,6 @@ public partial class GameNetworkBridge : Node
 
     private void ResolvePlayerContactDamage()
     {
-        const float ContactRadius = 24f;
-        const float EnemyContactRadius = 20f;
-        const int ContactDamage = 10;
-        const double IframeSeconds = 0.75;
-
         foreach (var (peerId, player) in _serverPlayers)
         {
             if (player.LifeState != PlayerLifeState.Alive)
@@ -1295,9 +1291,9 @@ public partial class GameNetworkBridge : Node
 
             foreach (var enemy in _serverEnemies.Values)
             {
-                if (PlayerHealthRules.IsContact(player.Position, ContactRadius, enemy.Position, EnemyContactRadius))
+                if (PlayerHealthRules.IsContact(player.Position, PlayerMovementRules.PlayerRadius, enemy.Position, EnemyMovementRules.EnemyRadius))
                 {
-                    ApplyPlayerDamage(peerId, player, ContactDamage);
+                    ApplyPlayerDamage(peerId, player, PlayerHealthRules.WalkerContactDamage);
                     // When the hit downed the player or ended the match, no invulnerability is
                     // set; the downed state already keeps the player out of contact checks.
                     if (player.LifeState != PlayerLifeState.Alive || _matchState != MatchState.Playing)
@@ -1305,7 +1301,7 @@ public partial class GameNetworkBridge : Node
                         break;
                     }
 
-                    player.InvulnerableUntil = _combatTimeSeconds + IframeSeconds;
+                    player.InvulnerableUntil = _combatTimeSeconds + PlayerHealthRules.InvulnerabilitySeconds;
                     // Only one enemy can hurt a player per tick, even when several overlap.
                     break;
                 }
@@ -1540,7 +1536,7 @@ public partial class GameNetworkBridge : Node
         player.ReviveProgressSeconds = 0;
         // A revived player gets two seconds of invulnerability on the combat clock so enemies
         // standing nearby cannot down them at once.
-        player.InvulnerableUntil = _combatTimeSeconds + 2.0;
+        player.InvulnerableUntil = _combatTimeSeconds + ReviveRules.PostReviveInvulnerabilitySeconds;
         player.InputDirection = NumericsVector2.Zero;
 
         BroadcastPlayerHealth(peerId, player);
@@ -1746,7 +1742,7 @@ public partial class GameNetworkBridge : Node
             // A new player starts at full HP for their build.
             MaxHp = PlayerStatsCalculator.GetMaxHp(Build);
             CurrentHp = MaxHp;
-            WeaponRuntime = new CoopSurvivors.Core.Combat.Weapons.PlayerWeaponRuntime();
+            WeaponRuntime = new PlayerWeaponRuntime();
         }
 
         public NumericsVector2 Position { get; set; }
@@ -1758,7 +1754,7 @@ public partial class GameNetworkBridge : Node
         public PlayerLifeState LifeState { get; set; }
         public double ReviveProgressSeconds { get; set; }
         public PlayerBuild Build { get; }
-        public CoopSurvivors.Core.Combat.Weapons.PlayerWeaponRuntime WeaponRuntime { get; }
+        public PlayerWeaponRuntime WeaponRuntime { get; }
     }
 
     private sealed class ServerEnemyState
