@@ -234,7 +234,7 @@ namespace VampireLike.Client.Shell
                 // Rejects blank tickets, tickets longer than 256 characters, and tickets that are
                 // already expired (zero or negative lifetime).
                 if (string.IsNullOrWhiteSpace(response.Ticket)
-                    || response.Ticket.Length > 256
+                    || response.Ticket.Length > RemoteAuthHandshake.MaxTicketLength
                     || response.ExpiresInSeconds <= 0)
                 {
                     FailConnection(origin, "ERROR_ACCOUNT_SESSION", stopLocalServer: false);
@@ -263,7 +263,7 @@ namespace VampireLike.Client.Shell
         {
             // Retries every 0.25 s for up to 5000 ms, about 20 connect attempts. The loop ends
             // once OnConnected sets IsInGame, a failure is reported, or a newer attempt begins.
-            ulong deadline = Time.GetTicksMsec() + 5000u;
+            ulong deadline = Time.GetTicksMsec() + (ulong)(LocalServerProcess.StartupTimeoutSeconds * 1000);
             while (IsCurrentSoloAttempt(generation))
             {
                 LocalServerProcess? server = _activeLocalServer;
@@ -282,7 +282,7 @@ namespace VampireLike.Client.Shell
                 // not be listening yet.
                 _network.DisconnectFromServer();
                 _network.ConnectToServer("127.0.0.1", server.Port);
-                SceneTreeTimer timer = GetTree().CreateTimer(0.25);
+                SceneTreeTimer timer = GetTree().CreateTimer(LocalServerProcess.RetryIntervalSeconds);
                 await ToSignal(timer, SceneTreeTimer.SignalName.Timeout);
             }
         }
