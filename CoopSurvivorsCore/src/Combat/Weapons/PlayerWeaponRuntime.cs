@@ -51,6 +51,6 @@ public sealed class WeaponRuntimeState
 
     public float OrbitPhase { get; set; }
 
-    /// <summary>Contact history per orbiting projectile and enemy.</summary>
-    public Dictionary<(int ProjectileId, int EnemyId), double> OrbitLastHitAt { get; } = [];
+    /// <summary>Contact history per orbiting blade and enemy.</summary>
+    public Dictionary<(int BladeIndex, int EnemyId), double> OrbitLastHitAt { get; } = [];
 }

@@ -311,7 +311,7 @@ public partial class ClientShell : Node
     {
         // Capture the origin before clearing it. It decides whether the player lands back on the
         // multiplayer menu or the main menu.
-        var wasRemote = _activeOrigin;
+        var previousOrigin = _activeOrigin;
         _activeOrigin = null;
         // Settings opened from the pause menu still belongs to a live session, so a disconnect
         // there also leaves to the menus. Settings opened from the main menu is left alone.
@@ -321,7 +321,7 @@ public partial class ClientShell : Node
             _state.ReturnToMainMenuFromSession();
             // Remote sessions return to the multiplayer menu so the player can reconnect. Local
             // solo stops at the main menu.
-            if (wasRemote is ConnectionOrigin.Online or ConnectionOrigin.Direct) _state.OpenMultiplayer();
+            if (previousOrigin is ConnectionOrigin.Online or ConnectionOrigin.Direct) _state.OpenMultiplayer();
         }
         RefreshScreenVisibility();
         ShowTransientOverlayError(translationKey);

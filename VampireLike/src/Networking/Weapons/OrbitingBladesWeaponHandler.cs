@@ -90,13 +90,13 @@ internal sealed class OrbitingBladesWeaponHandler : IServerWeaponHandler
 
         // The keys are copied with ToArray first, because removing entries while enumerating the
         // dictionary would throw.
-        foreach (var entry in runtime.OrbitLastHitAt
-                     .Where(entry => !context.EnemyPositions.ContainsKey(entry.Key.Item2) ||
+        foreach (var key in runtime.OrbitLastHitAt
+                     .Where(entry => !context.EnemyPositions.ContainsKey(entry.Key.EnemyId) ||
                                      context.CombatTimeSeconds - entry.Value > HitHistoryRetentionSeconds)
                      .Select(entry => entry.Key)
                      .ToArray())
         {
-            runtime.OrbitLastHitAt.Remove(entry);
+            runtime.OrbitLastHitAt.Remove(key);
         }
     }
 }

@@ -65,15 +65,15 @@ internal sealed class WhipWeaponHandler : IServerWeaponHandler
         Vector2 direction,
         WhipWeaponStats stats)
     {
-        var indices = WeaponTargetingRules.FindEnemiesInWhipSector(
+        var enemyIds = WeaponTargetingRules.FindEnemiesInWhipSector(
             context.OwnerPosition,
             direction,
             context.EnemyPositions,
             stats.Reach,
             stats.HalfAngleRadians);
-        foreach (var index in indices)
+        foreach (var enemyId in enemyIds)
         {
-            context.DamageEnemy(index, stats.Damage);
+            context.DamageEnemy(enemyId, stats.Damage);
         }
 
         // The swing is emitted even when no enemy was hit.
