@@ -1,4 +1,5 @@
 using CoopSurvivors.Core.Items;
+using CoopSurvivors.Core.Movement;
 using CoopSurvivors.Core.Players;
 using CoopSurvivors.Core.Settings;
 using VampireLike.Client.Settings;
@@ -87,14 +88,14 @@ public partial class ClientArenaView : Node2D
 
     public void SetLocalPosition(long peerId, Vector2 position)
     {
-        var avatar = this.GetOrCreateAvatar(peerId, position);
+        var avatar = GetOrCreateAvatar(peerId, position);
         avatar.SetLocal(true);
         avatar.SetImmediatePosition(position);
     }
 
     public void SetRemoteTarget(long peerId, Vector2 position)
     {
-        var avatar = this.GetOrCreateAvatar(peerId, position);
+        var avatar = GetOrCreateAvatar(peerId, position);
         avatar.SetLocal(peerId == _localPeerId);
         // The local player snaps to its position, while remote players interpolate toward their
         // target.
@@ -177,7 +178,7 @@ public partial class ClientArenaView : Node2D
         // Clearing first means a repeated spawn for the same id never leaves an orphaned node or a
         // stale hidden marker behind.
         RemoveProjectile(projectileId);
-        var effect = this.ResolveEffect(ownerPeerId);
+        var effect = ResolveEffect(ownerPeerId);
         if (!effect.Visible)
         {
             // Hidden projectiles are remembered by id so the matching later removal is consumed
@@ -220,7 +221,7 @@ public partial class ClientArenaView : Node2D
         float reach,
         float halfAngleRadians)
     {
-        var effect = this.ResolveEffect(ownerPeerId);
+        var effect = ResolveEffect(ownerPeerId);
         if (!effect.Visible)
         {
             return;
@@ -246,7 +247,7 @@ public partial class ClientArenaView : Node2D
     public void SpawnLightningChain(long ownerPeerId, IReadOnlyList<Vector2> points)
     {
         if (points.Count < 2) return;
-        var effect = this.ResolveEffect(ownerPeerId);
+        var effect = ResolveEffect(ownerPeerId);
         if (!effect.Visible)
         {
             return;
@@ -267,7 +268,7 @@ public partial class ClientArenaView : Node2D
     public void SetAuraState(long ownerPeerId, bool enabled, float radius)
     {
         _auraStates[ownerPeerId] = new AuraPresentationState(enabled, radius);
-        this.ApplyAuraState(ownerPeerId);
+        ApplyAuraState(ownerPeerId);
     }
 
     public void SetOrbitState(
@@ -286,7 +287,7 @@ public partial class ClientArenaView : Node2D
             bladeRadius,
             angularSpeedRadiansPerSecond,
             phase);
-        this.ApplyOrbitState(ownerPeerId);
+        ApplyOrbitState(ownerPeerId);
     }
 
     public void SpawnXpOrb(int xpOrbId, Vector2 position, int value)
@@ -321,8 +322,8 @@ public partial class ClientArenaView : Node2D
         _reviveProgress.Remove(peerId);
         _auraStates.Remove(peerId);
         _orbitStates.Remove(peerId);
-        this.RemoveAura(peerId);
-        this.RemoveOrbit(peerId);
+        RemoveAura(peerId);
+        RemoveOrbit(peerId);
     }
 
     public void ResetWorld()
@@ -365,12 +366,12 @@ public partial class ClientArenaView : Node2D
         // owner's avatar each frame.
         foreach (var peerId in _auras.Keys)
         {
-            this.UpdatePersistentEffectPosition(peerId);
+            UpdatePersistentEffectPosition(peerId);
         }
 
         foreach (var peerId in _orbits.Keys)
         {
-            this.UpdatePersistentEffectPosition(peerId);
+            UpdatePersistentEffectPosition(peerId);
         }
     }
 
@@ -378,22 +379,24 @@ public partial class ClientArenaView : Node2D
     {
         // The arena is 2400 by 1400 and centred on the origin, so it spans -1200 to 1200
         // horizontally and -700 to 700 vertically.
-        var arena = new Vector2(2400f, 1400f);
-        var origin = new Vector2(-1200f, -700f);
+        const float halfWidth = PlayerMovementRules.ArenaHalfWidth;
+        const float halfHeight = PlayerMovementRules.ArenaHalfHeight;
+        var arena = new Vector2(halfWidth * 2f, halfHeight * 2f);
+        var origin = new Vector2(-halfWidth, -halfHeight);
         var rect = new Rect2(origin, arena);
         DrawRect(rect, new Color(0.07f, 0.09f, 0.12f, 1f), true);
 
         var grid = new Color(0.16f, 0.19f, 0.24f, 1f);
         // At a 200 step, the grid draws 13 vertical and 8 horizontal lines, with the outer lines
         // on the border.
-        for (var x = -1200f; x <= 1200f; x += 200f)
+        for (var x = -halfWidth; x <= halfWidth; x += 200f)
         {
-            DrawLine(new Vector2(x, -700), new Vector2(x, 700), grid, 1f);
+            DrawLine(new Vector2(x, -halfHeight), new Vector2(x, halfHeight), grid, 1f);
         }
 
-        for (var y = -700f; y <= 700f; y += 200f)
+        for (var y = -halfHeight; y <= halfHeight; y += 200f)
         {
-            DrawLine(new Vector2(-1200, y), new Vector2(1200, y), grid, 1f);
+            DrawLine(new Vector2(-halfWidth, y), new Vector2(halfWidth, y), grid, 1f);
         }
 
         // The border is drawn last so it sits above the grid.
@@ -445,7 +448,7 @@ public partial class ClientArenaView : Node2D
 
     private void OnEffectSettingsChanged()
     {
-        this.RefreshPersistentEffects();
+        RefreshPersistentEffects();
     }
 
     private void RefreshPersistentEffects()
@@ -454,12 +457,12 @@ public partial class ClientArenaView : Node2D
         // dictionaries while iterating.
         foreach (var peerId in _auraStates.Keys.ToArray())
         {
-            this.ApplyAuraState(peerId);
+            ApplyAuraState(peerId);
         }
 
         foreach (var peerId in _orbitStates.Keys.ToArray())
         {
-            this.ApplyOrbitState(peerId);
+            ApplyOrbitState(peerId);
         }
     }
 
@@ -469,14 +472,14 @@ public partial class ClientArenaView : Node2D
         // visible, enabled state keeps the node.
         if (!_auraStates.TryGetValue(ownerPeerId, out var state) || !state.Enabled)
         {
-            this.RemoveAura(ownerPeerId);
+            RemoveAura(ownerPeerId);
             return;
         }
 
-        var effect = this.ResolveEffect(ownerPeerId);
+        var effect = ResolveEffect(ownerPeerId);
         if (!effect.Visible)
         {
-            this.RemoveAura(ownerPeerId);
+            RemoveAura(ownerPeerId);
             return;
         }
 
@@ -498,21 +501,21 @@ public partial class ClientArenaView : Node2D
             effect.Opacity,
             effect.Quality == EffectQuality.Simplified);
         // Positioning right away avoids a frame at the origin before _Process moves it.
-        this.UpdatePersistentEffectPosition(ownerPeerId);
+        UpdatePersistentEffectPosition(ownerPeerId);
     }
 
     private void ApplyOrbitState(long ownerPeerId)
     {
         if (!_orbitStates.TryGetValue(ownerPeerId, out var state) || !state.Enabled)
         {
-            this.RemoveOrbit(ownerPeerId);
+            RemoveOrbit(ownerPeerId);
             return;
         }
 
-        var effect = this.ResolveEffect(ownerPeerId);
+        var effect = ResolveEffect(ownerPeerId);
         if (!effect.Visible)
         {
-            this.RemoveOrbit(ownerPeerId);
+            RemoveOrbit(ownerPeerId);
             return;
         }
 
@@ -537,7 +540,7 @@ public partial class ClientArenaView : Node2D
             state.Phase,
             effect.Opacity,
             effect.Quality == EffectQuality.Simplified);
-        this.UpdatePersistentEffectPosition(ownerPeerId);
+        UpdatePersistentEffectPosition(ownerPeerId);
     }
 
     private void UpdatePersistentEffectPosition(long peerId)
