@@ -33,40 +33,40 @@ public partial class WhipSwingVisual : Node2D
         QueueRedraw();
     }
 
-	    public override void _Process(double delta)
-	    {
-	        _remainingSeconds -= (float)delta;
-	        if (_remainingSeconds <= 0f)
-	        {
-	            QueueFree();
-	            return;
-	        }
+    public override void _Process(double delta)
+    {
+        _remainingSeconds -= (float)delta;
+        if (_remainingSeconds <= 0f)
+        {
+            QueueFree();
+            return;
+        }
 
-	        QueueRedraw();
-	    }
+        QueueRedraw();
+    }
 
-	    public override void _Draw()
-	    {
-	        // Fades linearly with remaining time, scaled by the configured opacity; halfway
-	        // through (0.075 s left) alpha is 0.5 times opacity.
-	        var alpha = Mathf.Clamp(_remainingSeconds / LifetimeSeconds, 0f, 1f) * _opacity;
-	        var color = new Color(0.9f, 0.82f, 0.62f, alpha);
-	        var segments = _simplified ? 4 : 12;
-	        var start = _facingAngle - _halfAngle;
-	        var end = _facingAngle + _halfAngle;
+    public override void _Draw()
+    {
+        // Fades linearly with remaining time, scaled by the configured opacity; halfway
+        // through (0.075 s left) alpha is 0.5 times opacity.
+        var alpha = Mathf.Clamp(_remainingSeconds / LifetimeSeconds, 0f, 1f) * _opacity;
+        var color = new Color(0.9f, 0.82f, 0.62f, alpha);
+        var segments = _simplified ? 4 : 12;
+        var start = _facingAngle - _halfAngle;
+        var end = _facingAngle + _halfAngle;
 
-	        // Draws a closed wedge: origin to arc start, the arc in segments, then back to origin.
-	        var previous = Vector2.FromAngle(start) * _reach;
-	        DrawLine(Vector2.Zero, previous, color, 5f);
-	        for (var i = 1; i <= segments; i++)
-	        {
-	            // i / segments runs 0..1, so with 12 segments each step covers one twelfth of the
-	            // swing.
-	            var point = Vector2.FromAngle(Mathf.Lerp(start, end, i / (float)segments)) * _reach;
-	            DrawLine(previous, point, color, 5f);
-	            previous = point;
-	        }
+        // Draws a closed wedge: origin to arc start, the arc in segments, then back to origin.
+        var previous = Vector2.FromAngle(start) * _reach;
+        DrawLine(Vector2.Zero, previous, color, 5f);
+        for (var i = 1; i <= segments; i++)
+        {
+            // i / segments runs 0..1, so with 12 segments each step covers one twelfth of the
+            // swing.
+            var point = Vector2.FromAngle(Mathf.Lerp(start, end, i / (float)segments)) * _reach;
+            DrawLine(previous, point, color, 5f);
+            previous = point;
+        }
 
-	        DrawLine(previous, Vector2.Zero, color, 5f);
-	    }
+        DrawLine(previous, Vector2.Zero, color, 5f);
+    }
 }

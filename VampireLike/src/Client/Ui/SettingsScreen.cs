@@ -262,7 +262,7 @@ public partial class SettingsScreen : Control
             return;
         }
 
-        _settingsService.SetAllyEffectQuality((EffectQuality)(int)index);
+        _settingsService.SetAllyEffectQuality((EffectQuality)index);
     }
 
     private void OnBackPressed()
